@@ -1,8 +1,7 @@
 using Microsoft.Win32;
-using Dorlaren.GARNOVO.GARNOVO.Func;
-using Dorlaren.GARNOVO.GARNOVO.Msg;
+using static Dorlaren.GARNOVO.GARNOVO.Func;
 using Dorlaren.GARNOVO.ECEvvelor;
-using Dorlaren.GARNOVO.win32api;
+using static Dorlaren.GARNOVO.win32api;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -7,7 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using Dorlaren.GARNOVO.GARNOVO;
+using static Dorlaren.GARNOVO.GARNOVO;
 
 #endregion
 
@@ -448,7 +448,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
       try
       {
         //共通スタートアップフォルダ
-        string ppPath = Func.Common.SHGetSpecialFolderLocation(win32api.CSIDL.COMMON_STARTUP);
+        string ppPath = Func.Common.SHGetSpecialFolderLocation(win32api.CSIDL.CSIDL_COMMON_STARTUP);
         string lnkPath = Path.Combine(ppPath, "Ec15EventReceiver.lnk");
         if (System.IO.File.Exists(lnkPath))
         {
@@ -704,7 +704,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         MakeShrotCut(switchXsyncLnkPath, switchPath, "-x");
 
         // ツールフォルダショートカットダウンロードリンクからツールフォルダへ
-        string pp = Func.Common.SHGetSpecialFolderLocation(win32api.CSIDL.COMMON_PROGRAMS);
+        string pp = Func.Common.SHGetSpecialFolderLocation(win32api.CSIDL.CSIDL_COMMON_PROGRAMS);
         string shiftLnkPath = Path.Combine(pp, "CB-Link SV\\ツール.lnk");
 
         //CB-Link SV\ツールがなかった場合のみ作成

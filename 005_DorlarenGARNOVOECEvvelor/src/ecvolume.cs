@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using Dorlaren.GARNOVO.Func;
 using System.IO;
 
 namespace Dorlaren.GARNOVO.ECEvvelor
@@ -30,7 +29,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             string exedir = string.Empty;
             try
             {
-                exedir = Dorlaren.GARNOVO.Func.Common.GetExecutableDir();
+                exedir = Dorlaren.GARNOVO.GARNOVO.Func.Common.GetExecutableDir();
                 Environment.CurrentDirectory = Path.Combine(exedir, "core");
                 if (buffer == null)
                 {
@@ -63,7 +62,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             string exedir = string.Empty;
             try
             {
-                exedir = Dorlaren.GARNOVO.Func.Common.GetExecutableDir();
+                exedir = Dorlaren.GARNOVO.GARNOVO.Func.Common.GetExecutableDir();
                 Environment.CurrentDirectory = Path.Combine(exedir, CORE_DLL);
                 ret = _TVnetConfigure(key, param);
                 if (ret != 0)
@@ -559,7 +558,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             }
 
             // カレントディレクトリを exe フォルダに変更
-            string dir = Dorlaren.GARNOVO.Func.Common.GetExecutableDir();
+            string dir = Dorlaren.GARNOVO.GARNOVO.Func.Common.GetExecutableDir();
             Environment.CurrentDirectory = dir;
 
             string title = ECVolumeForm.FORM_TITLE;
@@ -636,7 +635,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                         break;
                     case "-c":
                         {
-                            string src = Dorlaren.GARNOVO.Func.Common.GetExecutablePath();
+                            string src = Dorlaren.GARNOVO.GARNOVO.Func.Common.GetExecutablePath();
                             string folder = Path.GetDirectoryName(src);
                             string ext = Path.GetExtension(src);
                             string up = Path.Combine(folder, APLNAME_UP + ext);

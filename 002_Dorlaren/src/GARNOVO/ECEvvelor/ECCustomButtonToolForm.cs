@@ -356,7 +356,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
 
             // Only writes when the ini file is absent, so existing settings are never overwritten
             // with blanks.
-            if(!File.Exists(Setting.GetEcModuleIniPath()))
+            if(!System.IO.File.Exists(Setting.GetEcModuleIniPath()))
             {
                 // ecmodule.iniが存在しない
                 Setting.SetIniCustom(customFile, customParam, customWorkFolder);

@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using IWshRuntimeLibrary;
 using Dorlaren.GARNOVO;
-using Dorlaren.GARNOVO.GARNOVO.Func;
+using static Dorlaren.GARNOVO.GARNOVO.Func;
 using File = System.IO.File;
 
 namespace Dorlaren.GARNOVO.ECEvvelor
@@ -302,7 +302,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
 
             // Only an existing file gives a folder, e.g. C:\Tools\app.exe gives C:\Tools; folders
             // and URLs are saved with an empty working folder.
-            if(string.IsNullOrEmpty(_workFolder) && File.Exists(file))
+            if(string.IsNullOrEmpty(_workFolder) && System.IO.File.Exists(file))
             {
                 _workFolder = Path.GetDirectoryName(file);
             }
@@ -336,7 +336,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
 
             // Files, folders and URLs are checked in that order; a path matching none clears both
             // boxes.
-            if(File.Exists(path))
+            if(System.IO.File.Exists(path))
             {
                 FileInfo info = new FileInfo(path);
 
