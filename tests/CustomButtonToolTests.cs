@@ -199,9 +199,8 @@ namespace Dorlaren.Tests
                     Assert.True(Machine.WaitFor(waiting, 10000));
                     Stopwatch sw = Stopwatch.StartNew();
                     Assert.Equal(0, m.Run(Tool));
-                    long second = sw.ElapsedMilliseconds;
                     Assert.True(first.WaitForExit(10000));
-                    Assert.True(sw.ElapsedMilliseconds >= second + 250, sw.ElapsedMilliseconds + " after " + second);
+                    Assert.True(sw.ElapsedMilliseconds >= ECCustomButtonToolForm.WAIT_TIME, sw.ElapsedMilliseconds.ToString());
                 }
                 Assert.True(Machine.WaitFor(() => Lines(log).Length == 1));
 

@@ -102,7 +102,7 @@ namespace Dorlaren.Tests
                     Assert.Equal(0, m.Run("volumeMute.exe"));
                     Assert.True(Machine.WaitFor(() => Speakers() == "Speakers\t70\t1"));
                     Assert.True(first.WaitForExit(10000));
-                    Assert.True(sw.ElapsedMilliseconds >= 800, sw.ElapsedMilliseconds.ToString());
+                    Assert.True(sw.ElapsedMilliseconds >= 1000, sw.ElapsedMilliseconds.ToString());
                 }
                 Assert.Equal("Speakers\t70\t1", Speakers());
             }
