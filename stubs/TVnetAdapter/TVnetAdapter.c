@@ -57,7 +57,7 @@ int GetAttribute(const char *key, const char *param, char *buffer, int buffer_le
     if (buffer == NULL || buffer_len <= 0) return -1;
     if (strcmp(key, "Audio.OutDeviceList") == 0) {
         buffer[0] = '\0';
-        for (i = 0; i < n; i++) len += snprintf(buffer + len, len < buffer_len ? buffer_len - len : 0, "%s%s", i ? "\\" : "", dev[i].name);
+        for (i = 0; i < n && len < buffer_len; i++) len += snprintf(buffer + len, buffer_len - len, "%s%s", i ? "\\" : "", dev[i].name);
         return len < buffer_len ? n : -1;
     }
     i = device_index(param, n);
