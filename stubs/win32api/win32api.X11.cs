@@ -141,36 +141,49 @@ namespace Dorlaren.GARNOVO
         private static bool _xerror;
         private static readonly XErrorHandler _onError = (d, e) => { _xerror = true; return 0; };
         private static readonly object _xlock = new object();
+        private static IntPtr _display;
 
-        /// <summary>Runs f on a connection of its own; an X error (a window gone meanwhile) is ignored.</summary>
+        /// <summary>
+        /// Runs f on this process's own connection to the server, one call at a time; an X error
+        /// (a window gone meanwhile) is ignored.
+        /// </summary>
         private static bool WithDisplay(Action<IntPtr> f)
         {
-            IntPtr d;
-            try
-            {
-                d = XOpenDisplay(IntPtr.Zero);
-            }
-            catch (DllNotFoundException)
-            {
-                return false;
-            }
-            if (d == IntPtr.Zero) return false;
             lock (_xlock)
             {
+                if (_display == IntPtr.Zero) _display = OpenDisplay();
+                if (_display == IntPtr.Zero) return false;
                 IntPtr prev = XSetErrorHandler(_onError);
                 _xerror = false;
                 try
                 {
-                    f(d);
-                    XSync(d, false);
+                    f(_display);
+                    XSync(_display, false);
                 }
                 finally
                 {
                     XSetErrorHandler(prev);
-                    XCloseDisplay(d);
                 }
             }
             return true;
+        }
+
+        /// <summary>A busy server turns a new connection away for a moment (EAGAIN): try again.</summary>
+        private static IntPtr OpenDisplay()
+        {
+            try
+            {
+                for (int i = 0; i < 20; i++)
+                {
+                    IntPtr d = XOpenDisplay(IntPtr.Zero);
+                    if (d != IntPtr.Zero || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return d;
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
+            catch (DllNotFoundException)
+            {
+            }
+            return IntPtr.Zero;
         }
 
         /// <summary>A titled top-level window stands for its child, the form's Handle.</summary>
@@ -238,7 +251,6 @@ namespace Dorlaren.GARNOVO
         private delegate int XErrorHandler(IntPtr display, IntPtr errorEvent);
 
         [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
-        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr d);
         [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr d);
         [DllImport("libX11.so.6")] private static extern int XQueryTree(IntPtr d, IntPtr w, out IntPtr root, out IntPtr parent, out IntPtr children, out int n);
         [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr d, IntPtr w, out IntPtr name);
