@@ -33,13 +33,15 @@ static int load(struct device *dev)
     return n;
 }
 
+/* Written beside and renamed over, so that a reader never sees half a file. */
 static int save(const struct device *dev, int n)
 {
-    FILE *f = fopen(STATE_FILE, "w");
+    FILE *f = fopen(STATE_FILE ".new", "w");
     int i;
     if (f == NULL) return -1;
     for (i = 0; i < n; i++) fprintf(f, "%s\t%d\t%d\n", dev[i].name, dev[i].volume, dev[i].mute);
-    return fclose(f) == 0 ? 0 : -1;
+    if (fclose(f) != 0) return -1;
+    return rename(STATE_FILE ".new", STATE_FILE) == 0 ? 0 : -1;
 }
 
 static int device_index(const char *param, int n)
