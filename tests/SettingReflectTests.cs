@@ -29,7 +29,7 @@ namespace Dorlaren.Tests
                 string log = InstallReceiver(m);
                 Assert.Equal(0, m.Run(Reflect));
                 Assert.Equal(10000, m.HooksTimeout);
-                Assert.True(Machine.WaitFor(() => System.IO.File.Exists(log)));
+                Assert.True(Machine.WaitFor(() => System.IO.File.Exists(log) && System.IO.File.ReadAllText(log).EndsWith("\n")));
                 Assert.Equal("\t" + Machine.Module, System.IO.File.ReadAllText(log).Replace('\\', '/').TrimEnd());
             }
         }
