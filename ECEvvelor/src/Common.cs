@@ -72,8 +72,9 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             CloseIRTSCON();
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo(GetIRTSCONPath());
-                info.WorkingDirectory = Path.GetDirectoryName(GetIRTSCONPath());
+                string path = GetIRTSCONPath();
+                ProcessStartInfo info = new ProcessStartInfo(path);
+                info.WorkingDirectory = Path.GetDirectoryName(path);
                 return Process.Start(info) != null;
             }
             catch (Exception)

@@ -33,10 +33,7 @@ namespace Dorlaren.GARNOVO
         {
             List<IntPtr> list = new List<IntPtr>();
             if (!WithDisplay(d => { foreach (IntPtr top in Children(d, XDefaultRootWindow(d))) list.Add(Handle(d, top)); })) return false;
-            foreach (IntPtr h in list)
-            {
-                if (!lpEnumFunc(h, lParam)) break;
-            }
+            Enumerate(list, lpEnumFunc, lParam);
             return true;
         }
 
@@ -54,11 +51,16 @@ namespace Dorlaren.GARNOVO
                     foreach (IntPtr c in Children(d, w)) queue.Enqueue(c);
                 }
             });
+            Enumerate(list, lpEnumFunc, lParam);
+            return list.Count > 0;
+        }
+
+        private static void Enumerate(List<IntPtr> list, EnumWindowsProc lpEnumFunc, IntPtr lParam)
+        {
             foreach (IntPtr h in list)
             {
                 if (!lpEnumFunc(h, lParam)) break;
             }
-            return list.Count > 0;
         }
 
         /// <summary>Returns the thread that made the window: here the main thread, whose id is the process id.</summary>
@@ -87,9 +89,9 @@ namespace Dorlaren.GARNOVO
 
         public static bool PostMessage(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam)
         {
-            bool ret = false;
-            if (hWnd == IntPtr.Zero) return ret;
-            WithDisplay(d =>
+            bool sent = false;
+            if (hWnd == IntPtr.Zero) return sent;
+            return WithDisplay(d =>
             {
                 // XClientMessageEvent: type, serial, send_event, display, window, message_type,
                 // format, then data.l[0..4]; an XEvent is 24 longs.
@@ -102,29 +104,24 @@ namespace Dorlaren.GARNOVO
                 ev[8] = (IntPtr)Msg;
                 ev[9] = wParam;
                 ev[10] = lParam;
-                ret = XSendEvent(d, hWnd, false, IntPtr.Zero, ev) != 0;
-                XSync(d, false);
-                ret &= !_xerror;
-            });
-            return ret;
+                sent = XSendEvent(d, hWnd, false, IntPtr.Zero, ev) != 0;
+            }) && sent && !_xerror;
         }
 
         public static bool SetForegroundWindow(IntPtr hWnd)
         {
-            bool ret = false;
-            WithDisplay(d =>
+            bool top = false;
+            return WithDisplay(d =>
             {
                 IntPtr root = XDefaultRootWindow(d), w = hWnd, parent = hWnd;
                 while (parent != root && parent != IntPtr.Zero)
                 {
                     w = parent;
-                    parent = Parent(d, w);
+                    Children(d, w, out parent);
                 }
                 XRaiseWindow(d, w);
-                XSync(d, false);
-                ret = parent == root && !_xerror;
-            });
-            return ret;
+                top = parent == root;
+            }) && top && !_xerror;
         }
 
         /// <summary>The same name gives the same message, in 0xC000..0xFFFF, in every process of the display.</summary>
@@ -145,7 +142,7 @@ namespace Dorlaren.GARNOVO
 
         /// <summary>
         /// Runs f on this process's own connection to the server, one call at a time; an X error
-        /// (a window gone meanwhile) is ignored.
+        /// (a window gone meanwhile) is ignored, and left in _xerror once the requests are done.
         /// </summary>
         private static bool WithDisplay(Action<IntPtr> f)
         {
@@ -195,22 +192,23 @@ namespace Dorlaren.GARNOVO
 
         private static List<IntPtr> Children(IntPtr d, IntPtr w)
         {
+            IntPtr parent;
+            return Children(d, w, out parent);
+        }
+
+        private static List<IntPtr> Children(IntPtr d, IntPtr w, out IntPtr parent)
+        {
             List<IntPtr> list = new List<IntPtr>();
-            IntPtr root, parent, children;
+            IntPtr root, children;
             int n;
-            if (XQueryTree(d, w, out root, out parent, out children, out n) == 0) return list;
+            if (XQueryTree(d, w, out root, out parent, out children, out n) == 0)
+            {
+                parent = IntPtr.Zero;
+                return list;
+            }
             for (int i = 0; i < n; i++) list.Add(Marshal.ReadIntPtr(children, i * IntPtr.Size));
             if (children != IntPtr.Zero) XFree(children);
             return list;
-        }
-
-        private static IntPtr Parent(IntPtr d, IntPtr w)
-        {
-            IntPtr root, parent, children;
-            int n;
-            if (XQueryTree(d, w, out root, out parent, out children, out n) == 0) return IntPtr.Zero;
-            if (children != IntPtr.Zero) XFree(children);
-            return parent;
         }
 
         private static string WindowName(IntPtr d, IntPtr w)

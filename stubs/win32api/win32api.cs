@@ -96,11 +96,11 @@ namespace Dorlaren.GARNOVO
                 // Section names, or the key names of one section.
                 List<string> names = new List<string>();
                 int start = sec == null ? -1 : FindSection(lines, sec);
-                for (int i = start + 1; i < (sec == null ? lines.Count : (start < 0 ? 0 : SectionEnd(lines, start))); i++)
+                int end = sec == null ? lines.Count : (start < 0 ? 0 : SectionEnd(lines, start));
+                for (int i = start + 1; i < end; i++)
                 {
-                    string l = lines[i].Trim();
-                    if (sec == null && l.StartsWith("[") && l.EndsWith("]")) names.Add(l.Substring(1, l.Length - 2).Trim());
-                    else if (sec != null && l.IndexOf('=') > 0) names.Add(l.Substring(0, l.IndexOf('=')).Trim());
+                    string name = sec == null ? SectionName(lines[i]) : KeyName(lines[i]);
+                    if (name != null) names.Add(name);
                 }
                 string list = string.Join("\0", names);
                 if (list.Length + 2 > size)
@@ -131,12 +131,25 @@ namespace Dorlaren.GARNOVO
             return lines;
         }
 
+        /// <summary>The name of the section that a line "[name]" starts, else null.</summary>
+        private static string SectionName(string line)
+        {
+            string l = line.Trim();
+            return l.Length >= 2 && l.StartsWith("[") && l.EndsWith("]") ? l.Substring(1, l.Length - 2).Trim() : null;
+        }
+
+        /// <summary>The key of a line "key=value", else null.</summary>
+        private static string KeyName(string line)
+        {
+            int eq = line.IndexOf('=');
+            return eq > 0 ? line.Substring(0, eq).Trim() : null;
+        }
+
         private static int FindSection(List<string> lines, string sec)
         {
             for (int i = 0; i < lines.Count; i++)
             {
-                string l = lines[i].Trim();
-                if (l.StartsWith("[") && l.EndsWith("]") && string.Equals(l.Substring(1, l.Length - 2).Trim(), sec.Trim(), StringComparison.OrdinalIgnoreCase)) return i;
+                if (string.Equals(SectionName(lines[i]), sec.Trim(), StringComparison.OrdinalIgnoreCase)) return i;
             }
             return -1;
         }
@@ -152,8 +165,7 @@ namespace Dorlaren.GARNOVO
         {
             for (int i = start + 1; i < end; i++)
             {
-                int eq = lines[i].IndexOf('=');
-                if (eq > 0 && string.Equals(lines[i].Substring(0, eq).Trim(), key.Trim(), StringComparison.OrdinalIgnoreCase)) return i;
+                if (string.Equals(KeyName(lines[i]), key.Trim(), StringComparison.OrdinalIgnoreCase)) return i;
             }
             return -1;
         }
