@@ -117,6 +117,11 @@ namespace Dorlaren.Tests
             return ok;
         }
 
+        private static void Click(Form gui, string button)
+        {
+            gui.Invoke((MethodInvoker)(() => ((Button)gui.Controls.Find(button, true)[0]).PerformClick()));
+        }
+
         private static void Drop(Control label, IDataObject data)
         {
             MethodInfo onDragDrop = typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -156,7 +161,7 @@ namespace Dorlaren.Tests
                 Assert.Equal("/opt/app/run.exe", On(gui, () => file.Text));
                 Assert.Equal("-a", On(gui, () => param.Text));
 
-                gui.Invoke((MethodInvoker)(() => ((Button)c("buttonRegist")).PerformClick()));
+                Click(gui, "buttonRegist");
                 Assert.True(Ended(ui));
                 Assert.Equal("/opt/app/run.exe", Common.GetIniStringData("CUSTOM", "file", m.IniPath));
                 Assert.Equal("-a", Common.GetIniStringData("CUSTOM", "parameter", m.IniPath));
@@ -169,7 +174,7 @@ namespace Dorlaren.Tests
                 Drop(c("labelExplanation"), new DataObject(DataFormats.FileDrop, new[] { Path.Combine(Machine.Out, Tool) }));
                 gui.Invoke((MethodInvoker)(() => ((CheckBox)c("checkEnable")).Checked = false));
                 Assert.False(On(gui, () => c("textBoxFile").Enabled));
-                gui.Invoke((MethodInvoker)(() => ((Button)c("buttonRegist")).PerformClick()));
+                Click(gui, "buttonRegist");
                 Assert.True(Ended(ui));
                 Assert.Equal(Machine.Out, Common.GetIniStringData("CUSTOM", "workfolder", m.IniPath));
                 Assert.Equal(0u, Common.GetIniIntData("CUSTOM", "enable", m.IniPath));
@@ -179,7 +184,7 @@ namespace Dorlaren.Tests
                 gui = Machine.OpenForm<ECCustomButtonToolGuiForm>(f => !f.IsDisposed);
                 Assert.True(Loaded(gui, () => c("textBoxFile").Text.EndsWith(Tool) && !((CheckBox)c("checkEnable")).Checked));
                 Drop(c("labelExplanation"), new DataObject(DataFormats.FileDrop, new[] { m.Drive }));
-                gui.Invoke((MethodInvoker)(() => ((Button)c("buttonCancel")).PerformClick()));
+                Click(gui, "buttonCancel");
                 Assert.True(Ended(ui));
                 Assert.Equal(Path.Combine(Machine.Out, Tool), Common.GetIniStringData("CUSTOM", "file", m.IniPath));
             }

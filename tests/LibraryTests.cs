@@ -21,14 +21,19 @@ namespace Dorlaren.Tests
         static LibraryTests()
         {
             // This process's own machine registry; Mono reads the setting at its first use.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.GetDirectoryName(TempFile("registry")));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TempDir());
+        }
+
+        private static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "garnovo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         private static string TempFile(string name)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "garnovo-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
+            return Path.Combine(TempDir(), name);
         }
 
         [Fact]
@@ -94,7 +99,7 @@ namespace Dorlaren.Tests
             Assert.False(Common.IsVista());
             Assert.Equal(Common.ENUM_OSVersion.UnKnown, Common.GetOsVersion());
 
-            string profile = Path.GetDirectoryName(TempFile("x"));
+            string profile = TempDir();
             Environment.SetEnvironmentVariable("USERPROFILE", profile);
             string docs = Common.SHGetSpecialFolderLocation(win32api.CSIDL.CSIDL_PERSONAL);
             Assert.Equal(Path.Combine(profile, "Documents"), docs);
@@ -197,7 +202,7 @@ namespace Dorlaren.Tests
         [Fact]
         public void J18_ShellCopyMoveDeleteAndValidFileName()
         {
-            string src = Path.GetDirectoryName(TempFile("x"));
+            string src = TempDir();
             string dst = Path.Combine(Path.GetDirectoryName(src), Guid.NewGuid().ToString("N"));
             System.IO.File.WriteAllText(Path.Combine(src, "a.txt"), "a");
             System.IO.File.WriteAllText(Path.Combine(src, "noext"), "n");

@@ -114,10 +114,14 @@ namespace Dorlaren.Tests
             return list;
         }
 
-        /// <summary>Closes every window of a process, as a user closing its message boxes.</summary>
-        public static void CloseWindows(int pid)
+        /// <summary>Closes every window of a process, as a user closing its message boxes, until it ends.</summary>
+        public static bool CloseUntilEnded(Process p)
         {
-            foreach (IntPtr h in Windows(pid)) win32api.PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+            return WaitFor(() =>
+            {
+                foreach (IntPtr h in Windows(p.Id)) win32api.PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                return p.WaitForExit(500);
+            }, 20000);
         }
 
         public static bool WaitFor(Func<bool> condition, int timeout = 15000)
@@ -148,11 +152,14 @@ namespace Dorlaren.Tests
             return found;
         }
 
-        /// <summary>The text of the message box that a form of this process shows (Mono's own form).</summary>
-        public static string MessageBoxText()
+        /// <summary>Closes the message box that a form of this process shows (Mono's own form); returns its text.</summary>
+        public static string CloseMessageBox()
         {
             Form box = OpenForm<Form>(f => f.GetType().Name == "MessageBoxForm");
-            return box == null ? null : (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            if (box == null) return null;
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            box.Invoke((MethodInvoker)box.Close);
+            return text;
         }
 
         public static string Quote(string s)

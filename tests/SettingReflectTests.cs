@@ -103,9 +103,7 @@ namespace Dorlaren.Tests
                 ((RadioButton)form.Controls[choice]).Checked = true;
                 ((Button)form.Controls["buttonOk"]).PerformClick();
             }));
-            string text = Machine.MessageBoxText();
-            Form box = Machine.OpenForm<Form>(f => f.GetType().Name == "MessageBoxForm");
-            box.Invoke((MethodInvoker)box.Close);
+            string text = Machine.CloseMessageBox();
             Assert.True(ui.Join(10000));
             return text;
         }
@@ -137,11 +135,7 @@ namespace Dorlaren.Tests
         {
             using (Process p = m.Start(Reflect, "-reboot"))
             {
-                Machine.WaitFor(() =>
-                {
-                    Machine.CloseWindows(p.Id);
-                    return p.WaitForExit(500);
-                }, 20000);
+                Machine.CloseUntilEnded(p);
                 return (sbyte)p.ExitCode;
             }
         }

@@ -42,11 +42,7 @@ namespace Dorlaren.Tests
                 {
                     Assert.True(Machine.WaitFor(() => Machine.Windows(help.Id).Count > 0));
                     Assert.False(help.HasExited);
-                    Assert.True(Machine.WaitFor(() =>
-                    {
-                        Machine.CloseWindows(help.Id);
-                        return help.WaitForExit(500);
-                    }));
+                    Assert.True(Machine.CloseUntilEnded(help));
                 }
             }
         }
