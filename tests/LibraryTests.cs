@@ -94,6 +94,8 @@ namespace Dorlaren.Tests
             Assert.Equal("value", data);
             Assert.False(Common.GetRegistryData(@"Software\Dorlaren\None", "key", out data));
             Assert.Equal(string.Empty, data);
+            Assert.False(Common.GetRegistryData(@"Software\Dorlaren\Test", "none", out data));
+            Assert.Equal(string.Empty, data);
 
             Assert.True(Common.CheckAdmin());
             Assert.False(Common.IsVista());
@@ -112,7 +114,7 @@ namespace Dorlaren.Tests
             Assert.Equal("/elsewhere/a.txt", Common.CreateIncludeSpecialFolderPath("/elsewhere/a.txt"));
             Assert.False(Common.IsIncludeSpecialFolderPath("/elsewhere/a.txt"));
 
-            Assert.Equal(@"b c\d.txt", Common.GetRelativePath("/tmp/a", "/tmp/a/b c/d.txt"));
+            Assert.Equal(@"b c+e\d.txt", Common.GetRelativePath("/tmp/a", "/tmp/a/b c+e/d.txt"));
             Assert.Equal(-1, Common.GetLoWord(0x0001FFFF));
             Assert.Equal(1, Common.GetHiWord(0x0001FFFF));
             Assert.Equal(0x0002FFFFL, Common.MakeLong(-1, 2));

@@ -133,6 +133,9 @@ namespace Dorlaren.GARNOVO
                                 }
                                 break;
 
+                            default: // Windows 10 or later
+                                if (os.Version.Major > 6) osver = ENUM_OSVersion.WindowsVistaAfter;
+                                break;
                         }
                     }
 
@@ -377,7 +380,7 @@ namespace Dorlaren.GARNOVO
 
                 /// <summary>
                 /// Reads from HKLM as a string. A missing subkey makes rk null. A missing value or
-                /// a non-string value throws. Either case is caught and reported as false with data
+                /// a non-string value throws. Each case is caught and reported as false with data
                 /// set to "".
                 /// </summary>
                 public static bool GetRegistryData(string section, string key, out string data)
@@ -388,9 +391,10 @@ namespace Dorlaren.GARNOVO
 
                     try
                     {
-                        Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(section);
-                        data = (string)rk.GetValue(key);
-                        rk.Close();
+                        using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(section))
+                        {
+                            data = (string)rk.GetValue(key) ?? throw new KeyNotFoundException(key);
+                        }
                     }
                     catch
                     {
@@ -531,6 +535,7 @@ namespace Dorlaren.GARNOVO
 
                     win32api.LookupPrivilegeValue(null, win32api.SE_SHUTDOWN_NAME, out tp.Luid);
                     win32api.AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+                    win32api.CloseHandle(tokenHandle);
 
                     ret = win32api.ExitWindowsEx(flag, 0);
 
@@ -638,8 +643,8 @@ namespace Dorlaren.GARNOVO
                         Uri targetUri = new Uri(targetFullPath);
                         relPath = baseUri.MakeRelativeUri(targetUri).ToString();
                         // MakeRelativeUri percent-encodes characters such as spaces, so the result
-                        // is decoded back to a file-system path.
-                        relPath = System.Web.HttpUtility.UrlDecode(relPath).Replace('/', '\\');
+                        // is decoded back to a file-system path; a plus sign stays as it is.
+                        relPath = Uri.UnescapeDataString(relPath).Replace('/', '\\');
                     }
                     catch (Exception ex)
                     {

@@ -246,11 +246,17 @@ namespace Dorlaren.GARNOVO
                     System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName);
                     foreach (System.Diagnostics.Process p in processes)
                     {
-                        if (p.MainModule.FileName.IndexOf(Folder.GetInstallFolder()) == 0)
+                        // A process whose main module can't be read (another user, elevation or
+                        // bitness, or one that has ended) is not the product's.
+                        try
                         {
-                            rp = p;
-                            break;
+                            if (Folder.GetInstallFolder() != string.Empty && p.MainModule.FileName.IndexOf(Folder.GetInstallFolder()) == 0)
+                            {
+                                rp = p;
+                                break;
+                            }
                         }
+                        catch { }
                     }
 
                     return rp;

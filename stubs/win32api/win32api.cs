@@ -456,6 +456,11 @@ namespace Dorlaren.GARNOVO
             return true;
         }
 
+        public static bool CloseHandle(IntPtr handle)
+        {
+            return true;
+        }
+
         public static bool LookupPrivilegeValue(string systemName, string name, out long luid)
         {
             luid = 0;
