@@ -65,13 +65,17 @@ namespace Dorlaren.Tests
                 Assert.True(Machine.WaitFor(() => Lines(log).Length == 1));
                 Assert.StartsWith("default\t", Lines(log)[0]);
 
-                // Without it, the registration window opens with the warning.
-                m.WriteModuleIni("[CUSTOM]", "file=/nowhere/app.exe");
-                using (Process p = m.Start(Tool))
+                // Without it, or when it cannot start either, the registration window opens with the warning.
+                foreach (string fallback in new[] { "", "/nowhere/default.exe" })
                 {
-                    Assert.True(Machine.WaitFor(() => win32api.FindWindow(null, MessageTitle) != IntPtr.Zero));
-                    Assert.NotEqual(IntPtr.Zero, win32api.FindWindow(null, WindowTitle));
-                    p.Kill();
+                    m.WriteModuleIni("[CUSTOM]", "file=/nowhere/app.exe", "[CUSTOM_DEFAULT]", "file=" + fallback);
+                    using (Process p = m.Start(Tool))
+                    {
+                        Assert.True(Machine.WaitFor(() => win32api.FindWindow(null, MessageTitle) != IntPtr.Zero));
+                        Assert.NotEqual(IntPtr.Zero, win32api.FindWindow(null, WindowTitle));
+                        p.Kill();
+                    }
+                    Assert.True(Machine.WaitFor(() => win32api.FindWindow(null, MessageTitle) == IntPtr.Zero));
                 }
 
                 // Nothing registered and no ECModule.ini: blank entries, the window and its message.

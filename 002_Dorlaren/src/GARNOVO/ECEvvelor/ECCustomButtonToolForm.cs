@@ -336,9 +336,13 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                 }
                 catch
                 {
-                    // A failing fallback is reported as finished, so the form closes with no
-                    // message.
-                    stateDoCustom = true;
+                    // A failing fallback opens the registration window with the warning, as when
+                    // there is no default entry.
+                    caution   = string.Format(MSG_CANNOT_CUSTOM, e.Message);
+                    msgButton = MessageBoxButtons.OK;
+                    msgIcon   = MessageBoxIcon.Warning;
+
+                    stateDoCustom = false;
                 }
             }
 

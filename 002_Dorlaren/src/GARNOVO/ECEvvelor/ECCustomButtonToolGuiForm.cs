@@ -205,7 +205,6 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             _mainForm = mainForm;
 
             this.Disposed += new EventHandler(ECCustomButtonToolGuiForm_Disposed);
-            this.Load     += new EventHandler(ECCustomButtonToolGuiForm_Load);
             this.Shown    += new EventHandler(ECCustomButtonToolGuiForm_Shown);
         }
 
@@ -423,12 +422,14 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         private void SelectFile()
         {
             // Picks files only; folders can be registered by dropping or typing them.
-            OpenFileDialog openFileDlg = new OpenFileDialog();
-            if(openFileDlg.ShowDialog() == DialogResult.OK)
+            using(OpenFileDialog openFileDlg = new OpenFileDialog())
             {
-                string file = openFileDlg.FileName;
-                textBoxFile.Text = file;
-                textBoxFile.Select(file.Length, 0);
+                if(openFileDlg.ShowDialog() == DialogResult.OK)
+                {
+                    string file = openFileDlg.FileName;
+                    textBoxFile.Text = file;
+                    textBoxFile.Select(file.Length, 0);
+                }
             }
         }
 
