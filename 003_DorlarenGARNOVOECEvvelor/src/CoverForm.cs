@@ -73,6 +73,10 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             {
                 components.Dispose();
             }
+            if (disposing && (BackgroundImage != null))
+            {
+                BackgroundImage.Dispose();
+            }
             base.Dispose(disposing);
         }
 

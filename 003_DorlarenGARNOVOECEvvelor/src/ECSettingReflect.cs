@@ -316,6 +316,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                         // read it back.
                         rkey.SetValue("LowLevelHooksTimeout", (Int32)value, RegistryValueKind.DWord);
                         rkey.Close();
+                        rst = true;
                     }
                 }
             }
