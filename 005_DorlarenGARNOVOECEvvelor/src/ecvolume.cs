@@ -217,6 +217,11 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             {
                 components.Dispose();
             }
+            // Loadで作成したフォントを解放する
+            if (disposing && (labelVolume.Font != this.Font))
+            {
+                labelVolume.Font.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -373,9 +378,11 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                     beforeVolume = TVnetFunc.GetAudioOutputMasterVolume(DEVICE_NO_ZERO);
 
                     isMute = !isMute;
-                    TVnetFunc.SetAudioOutputMasterMuteStatus(DEVICE_NO_ZERO, isMute);
-
-                    err = false;
+                    // 設定に失敗した場合、音量が取得できない場合はエラー表示
+                    if (TVnetFunc.SetAudioOutputMasterMuteStatus(DEVICE_NO_ZERO, isMute) && beforeVolume >= VOLUME_MIN)
+                    {
+                        err = false;
+                    }
                 }
             }
 
@@ -435,13 +442,15 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                     if (isMute == true)
                     {
                         isMute = !isMute;
-                        TVnetFunc.SetAudioOutputMasterMuteStatus(DEVICE_NO_ZERO, isMute);
+                        // 解除に失敗した場合はミュートのまま表示
+                        isMute = !TVnetFunc.SetAudioOutputMasterMuteStatus(DEVICE_NO_ZERO, isMute);
                     }
 
                     // 指定したデバイスの指定したパラメータを設定する
-                    TVnetFunc.SetAudioOutputMasterVolume(DEVICE_NO_ZERO, beforeVolume);
-
-                    err = false;
+                    if (TVnetFunc.SetAudioOutputMasterVolume(DEVICE_NO_ZERO, beforeVolume))
+                    {
+                        err = false;
+                    }
                 }
             }
             this.ShowVolume(beforeVolume, isMute, err);
@@ -645,7 +654,11 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                             string[] dests = new string[3] { up, down, mute };
                             foreach (string dest in dests)
                             {
-                                File.Copy(src, dest, true);
+                                // 自分自身には上書きしない
+                                if (string.Compare(src, dest, true) != 0)
+                                {
+                                    File.Copy(src, dest, true);
+                                }
                             }
                         }
                         break;
