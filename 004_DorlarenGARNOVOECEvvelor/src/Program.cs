@@ -849,7 +849,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
               int ecCount = installOp.Count;
 
               //一致するやつが消えた場合
-              if (installOp.Remove(ecModuleVersion) == true)
+              if (installOp.Remove(installOp[ecModuleIndex]) == true)
               {
                 //全消し
                 for (int i = 0; i < opCount; ++i)
