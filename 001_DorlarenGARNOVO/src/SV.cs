@@ -244,13 +244,14 @@ namespace Dorlaren.GARNOVO
                     System.Diagnostics.Process rp = null;
 
                     System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName);
+                    string folder = Folder.GetInstallFolder();
                     foreach (System.Diagnostics.Process p in processes)
                     {
                         // A process whose main module can't be read (another user, elevation or
                         // bitness, or one that has ended) is not the product's.
                         try
                         {
-                            if (Folder.GetInstallFolder() != string.Empty && p.MainModule.FileName.IndexOf(Folder.GetInstallFolder()) == 0)
+                            if (folder != string.Empty && p.MainModule.FileName.IndexOf(folder) == 0)
                             {
                                 rp = p;
                                 break;
