@@ -11,7 +11,7 @@ using Common = Dorlaren.GARNOVO.GARNOVO.Func.Common;
 
 namespace Dorlaren.Tests
 {
-    /// <summary>ECCustomButtonTool.exe: the press, the registration window, repeated presses (J1..J3).</summary>
+    /// <summary>ECCustomButtonTool.exe: the press, the registration window, repeated presses.</summary>
     public class CustomButtonToolTests
     {
         private const string Tool = "ECCustomButtonTool.exe";
@@ -34,7 +34,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J1_PressStartsTheRegisteredTarget()
+        public void PressStartsTheRegisteredTarget()
         {
             using (Machine m = new Machine())
             {
@@ -47,7 +47,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J1_DisabledUnregisteredAndFailingPresses()
+        public void DisabledUnregisteredAndFailingPresses()
         {
             using (Machine m = new Machine())
             {
@@ -133,7 +133,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J2_RegistrationWindowTakesDropsAndRegisters()
+        public void RegistrationWindowTakesDropsAndRegisters()
         {
             using (Machine m = new Machine())
             {
@@ -195,7 +195,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J3_SecondPressRestartsTheWaitThirdOpensTheWindow()
+        public void SecondPressRestartsTheWaitThirdOpensTheWindow()
         {
             using (Machine m = new Machine())
             {

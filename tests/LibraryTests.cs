@@ -15,7 +15,7 @@ using CM = Dorlaren.GARNOVO.GARNOVO.CM;
 
 namespace Dorlaren.Tests
 {
-    /// <summary>The GARNOVO library through its public calls, as a caller uses it (J14..J21).</summary>
+    /// <summary>The GARNOVO library through its public calls, as a caller uses it.</summary>
     public class LibraryTests
     {
         static LibraryTests()
@@ -37,7 +37,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J14_IniValuesDefaultsSectionsAndPresence()
+        public void IniValuesDefaultsSectionsAndPresence()
         {
             string ini = TempFile("a.ini");
             Assert.True(Common.SetIniStringData("Main", "name", "text", ini));
@@ -66,7 +66,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J14_IniReadingRules()
+        public void IniReadingRules()
         {
             string ini = TempFile("b.ini");
             Assert.Empty(Common.GetIniAllSectionNames(ini));
@@ -86,7 +86,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J15_RegistryAdminSpecialFoldersPathsAndWords()
+        public void RegistryAdminSpecialFoldersPathsAndWords()
         {
             string data;
             Assert.True(Common.SetRegistryData(@"Software\Dorlaren\Test", "key", "value"));
@@ -121,7 +121,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J16_WindowsProcessesShutdownAndAnimation()
+        public void WindowsProcessesShutdownAndAnimation()
         {
             using (Machine m = new Machine())
             using (Form form = new Form())
@@ -148,7 +148,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J17_ProductPathsAndInfo()
+        public void ProductPathsAndInfo()
         {
             using (Machine m = new Machine().Apply())
             {
@@ -202,7 +202,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J18_ShellCopyMoveDeleteAndValidFileName()
+        public void ShellCopyMoveDeleteAndValidFileName()
         {
             string src = TempDir();
             string dst = Path.Combine(Path.GetDirectoryName(src), Guid.NewGuid().ToString("N"));
@@ -231,7 +231,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J19_UdpStringsBytesAndLoopbackFilter()
+        public void UdpStringsBytesAndLoopbackFilter()
         {
             using (Func.Udp a = new Func.Udp(47801, true))
             using (Func.Udp b = new Func.Udp(47802, true))
@@ -253,7 +253,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J20_UserAndTrialKeys()
+        public void UserAndTrialKeys()
         {
             string key = Func.Userkey.MakeUserkey(7919, 104729);
             Assert.Matches(@"^\d{11}-[A-Z]$", key);
@@ -282,7 +282,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J21_PostEcMessagePressAndRelease()
+        public void PostEcMessagePressAndRelease()
         {
             using (Machine m = new Machine())
             {

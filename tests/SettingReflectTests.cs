@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Dorlaren.Tests
 {
-    /// <summary>ECSettingReflect.exe: Auto, -sv, -default, -gui, -reboot (J4..J8).</summary>
+    /// <summary>ECSettingReflect.exe: Auto, -sv, -default, -gui, -reboot.</summary>
     public class SettingReflectTests
     {
         private const string Reflect = "ECSettingReflect.exe";
@@ -22,7 +22,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J4_AutoRaisesTheTimeoutAndStartsTheReceiver()
+        public void AutoRaisesTheTimeoutAndStartsTheReceiver()
         {
             using (Machine m = new Machine())
             {
@@ -35,7 +35,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J4_AutoNeverLowersAndFailsWithoutTheReceiver()
+        public void AutoNeverLowersAndFailsWithoutTheReceiver()
         {
             using (Machine m = new Machine())
             {
@@ -52,7 +52,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J5_SvRaisesEveryProfile()
+        public void SvRaisesEveryProfile()
         {
             using (Machine m = new Machine())
             {
@@ -77,7 +77,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J6_DefaultChangesNothing()
+        public void DefaultChangesNothing()
         {
             using (Machine m = new Machine())
             {
@@ -109,7 +109,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J7_DialogPreselectsAndReports()
+        public void DialogPreselectsAndReports()
         {
             using (Machine m = new Machine().Apply())
             {
@@ -141,7 +141,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J8_RebootRestartsTheDriver()
+        public void RebootRestartsTheDriver()
         {
             using (Machine m = new Machine())
             {

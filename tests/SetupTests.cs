@@ -4,7 +4,7 @@ using Common = Dorlaren.GARNOVO.GARNOVO.Func.Common;
 
 namespace Dorlaren.Tests
 {
-    /// <summary>ECEvvelorSetup.exe: setup and uninstall of the module on a stand-in SV (J9, J10).</summary>
+    /// <summary>ECEvvelorSetup.exe: setup and uninstall of the module on a stand-in SV.</summary>
     public class SetupTests
     {
         private const string Setup = "ECEvvelorSetup.exe";
@@ -22,7 +22,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J9_SetupInstallsTheModule()
+        public void SetupInstallsTheModule()
         {
             using (Machine m = new Machine())
             {
@@ -54,7 +54,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J9_SetupRefusesOldSvAndRollsBackAFailedStep()
+        public void SetupRefusesOldSvAndRollsBackAFailedStep()
         {
             using (Machine m = new Machine("2.05.0.0"))
             {
@@ -73,7 +73,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J10_UninstallRemovesTheModule()
+        public void UninstallRemovesTheModule()
         {
             using (Machine m = new Machine())
             {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Dorlaren.Tests
 {
-    /// <summary>ecvolume.exe and its copies, on the adapter stand-in's state (J11..J13).</summary>
+    /// <summary>ecvolume.exe and its copies, on the adapter stand-in's state.</summary>
     public class VolumeTests
     {
         private static readonly string State = Path.Combine(Machine.Out, "core", "TVnetAdapter.state");
@@ -30,7 +30,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J11_CopiesAndHelp()
+        public void CopiesAndHelp()
         {
             using (Machine m = new Machine())
             {
@@ -48,7 +48,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J12_UpDownAndMuteSteps()
+        public void UpDownAndMuteSteps()
         {
             using (Machine m = new Machine())
             {
@@ -84,7 +84,7 @@ namespace Dorlaren.Tests
         }
 
         [Fact]
-        public void J13_PressWhileShownGoesToTheShownWindow()
+        public void PressWhileShownGoesToTheShownWindow()
         {
             using (Machine m = new Machine())
             {
