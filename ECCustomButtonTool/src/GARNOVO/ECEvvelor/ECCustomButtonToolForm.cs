@@ -20,7 +20,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         /// Evaluates to 0x052C (1024 + 300); whatever posts this message to the hidden window must
         /// use the same number.
         /// </summary>
-        public const int WM_MYMESSAGE = 0x0400 + 0x012c;// WM_USER + フレームワーク独自定義メッセージ
+        public const int WM_MYMESSAGE = WM_USER + 0x012c;// WM_USER + フレームワーク独自定義メッセージ
         //
         // 多重起動抑止定義
         //
@@ -325,9 +325,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                     {
                         // The caution carries the message of the first failure, not of the
                         // fallback.
-                        string caution_  = string.Format(MSG_CANNOT_CUSTOM, e.Message);
-
-                        caution   = caution_;
+                        caution   = string.Format(MSG_CANNOT_CUSTOM, e.Message);
                         msgButton = MessageBoxButtons.OK;
                         msgIcon   = MessageBoxIcon.Warning;
 
