@@ -27,13 +27,11 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             Visible = false;
 
             //画面をキャプチャしてBitmapに描画し、フォームの背景イメージに指定する
-            Bitmap pict;
-            Graphics g;
             // A capture of the primary screen becomes the background, so the maximized topmost
             // window shows what was already on screen. Only the primary screen is captured.
             Rectangle rect = Screen.PrimaryScreen.Bounds;
-            pict = new Bitmap(rect.Width, Screen.PrimaryScreen.Bounds.Height);
-            g = Graphics.FromImage(pict);
+            Bitmap pict = new Bitmap(rect.Width, rect.Height);
+            Graphics g = Graphics.FromImage(pict);
             g.CopyFromScreen(new Point(0, 0), new Point(0, 0), pict.Size);
             g.Dispose();
             this.BackgroundImage = pict;

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using static Dorlaren.GARNOVO.GARNOVO.Func;
-using Dorlaren.GARNOVO.ECEvvelor;
 using static Dorlaren.GARNOVO.win32api;
 using System;
 using System.Diagnostics;
@@ -157,10 +156,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         private bool Reflect_Default(bool force)
         {
             // Returns true without touching the registry or any file, whatever force is.
-            Boolean result = true;
-
-
-            return result;
+            return true;
         }
 
         #region 設定ファイル入出力
@@ -314,7 +310,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                     {
                         // Stored as DWORD so that the Int32 cast in GetLowLevelHooksTimeout can
                         // read it back.
-                        rkey.SetValue("LowLevelHooksTimeout", (Int32)value, RegistryValueKind.DWord);
+                        rkey.SetValue("LowLevelHooksTimeout", value, RegistryValueKind.DWord);
                         rkey.Close();
                         rst = true;
                     }
@@ -350,7 +346,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                                 {
                                     if (rkey != null)
                                     {
-                                        rkey.SetValue("LowLevelHooksTimeout", (Int32)value, RegistryValueKind.DWord);
+                                        rkey.SetValue("LowLevelHooksTimeout", value, RegistryValueKind.DWord);
                                         rkey.Close();
                                     }
                                 }
@@ -391,8 +387,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
                 // プロセスを起動する
-                Process p;
-                p = Process.Start(processInfo);
+                Process p = Process.Start(processInfo);
                 // Waits so that the hive is mounted before the caller opens keys under it.
                 p.WaitForExit();
                 rst = p.ExitCode;
@@ -422,8 +417,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
                 // プロセスを起動する
-                Process p;
-                p = Process.Start(processInfo);
+                Process p = Process.Start(processInfo);
                 // Waits so that the hive is released before the next profile is handled.
                 p.WaitForExit();
                 rst = p.ExitCode;

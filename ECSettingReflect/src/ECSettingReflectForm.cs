@@ -1,4 +1,3 @@
-using Dorlaren.GARNOVO.ECEvvelor;
 using System;
 using System.ComponentModel;
 using System.Drawing;
