@@ -306,8 +306,8 @@ namespace Dorlaren.GARNOVO.ECEvvelor
       if (Common.IsInstalledIRTSCON() == false)
       {
         // インストーラ実行
-        string sexeDir = Func.Common.GetExecutableDir();
-        string setupPath = Path.Combine(sexeDir, "Setup.msi");
+        string executableDir = Func.Common.GetExecutableDir();
+        string setupPath = Path.Combine(executableDir, "Setup.msi");
         string arg = "/passive /i \"" + setupPath + "\"";
         Process installProc = Process.Start("msiexec.exe", arg);
         installProc.WaitForExit();
@@ -581,9 +581,9 @@ namespace Dorlaren.GARNOVO.ECEvvelor
           try
           {
             String exeFileName = Path.GetFileNameWithoutExtension(exe);
-            Process[] procsrInAddon = Process.GetProcessesByName(exeFileName);
+            Process[] procsInAddon = Process.GetProcessesByName(exeFileName);
 
-            foreach (Process process in procsrInAddon)
+            foreach (Process process in procsInAddon)
             {
               //自プロセスまたは別パスのプロセスは対象外
               if (process.Id == Process.GetCurrentProcess().Id || String.Compare(process.MainModule.FileName, exe, true) != 0)
@@ -671,37 +671,37 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         string toolLnkPath = Path.Combine(ecShortcutFolderPath, "カスタムボタン登録ツール.lnk");
         string toolTargetPath = Path.Combine(ecModuleFolderPath, "ECCustomButtonTool.exe");
 
-        MakeShrotCut(toolLnkPath, toolTargetPath, "-gui");
+        MakeShortcut(toolLnkPath, toolTargetPath, "-gui");
 
         // アンセットアップを行うショートカットを作成
         string unsetupLnkPath = Path.Combine(ecShortcutFolderPath, "UnSetup.lnk");
         string unsetupTargetPath = Path.Combine(ecModuleFolderPath, "ECEvvelorSetup.exe");
 
-        MakeShrotCut(unsetupLnkPath, unsetupTargetPath, PARAM_UNSETUP);
+        MakeShortcut(unsetupLnkPath, unsetupTargetPath, PARAM_UNSETUP);
 
         // CBECReceiver
         string cbecPath = File.GetCBECReceiverPath();
         // CBECReceiver開始のショートカットを作成
         string cbecstartLnkPath = Path.Combine(ecShortcutFolderPath, "イージーコントローラ開始.lnk");
 
-        MakeShrotCut(cbecstartLnkPath, cbecPath, string.Empty);
+        MakeShortcut(cbecstartLnkPath, cbecPath, string.Empty);
 
         // CBECReceiver停止のショートカットを作成
         string cbecstopLnkPath = Path.Combine(ecShortcutFolderPath, "イージーコントローラ停止.lnk");
 
-        MakeShrotCut(cbecstopLnkPath, cbecPath, "-c");
+        MakeShortcut(cbecstopLnkPath, cbecPath, "-c");
 
         // SwitchEC
         string switchPath = Path.Combine(ecModuleFolderPath, "SwitchEc.exe");
         // SwitchECショートカットを作成(V)
         string switchVolumeLnkPath = Path.Combine(ecShortcutFolderPath, "イージーコントローラ切り替え_ボリューム版.lnk");
 
-        MakeShrotCut(switchVolumeLnkPath, switchPath, "-v");
+        MakeShortcut(switchVolumeLnkPath, switchPath, "-v");
 
         // SwitchECショートカットを作成(P)
         String switchXsyncLnkPath = Path.Combine(ecShortcutFolderPath, "イージーコントローラ切り替え_xSync版.lnk");
 
-        MakeShrotCut(switchXsyncLnkPath, switchPath, "-x");
+        MakeShortcut(switchXsyncLnkPath, switchPath, "-x");
 
         // ツールフォルダショートカットダウンロードリンクからツールフォルダへ
         string pp = Func.Common.SHGetSpecialFolderLocation(win32api.CSIDL.CSIDL_COMMON_PROGRAMS);
@@ -710,7 +710,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         //CB-Link SV\ツールがなかった場合のみ作成
         if (System.IO.File.Exists(shiftLnkPath) == false)
         {
-          MakeShrotCut(shiftLnkPath, SV.Folder.GetAddonToolFolder(), string.Empty);
+          MakeShortcut(shiftLnkPath, SV.Folder.GetAddonToolFolder(), string.Empty);
         }
 
         // いずれかが作られない場合をエラー判定
@@ -728,18 +728,18 @@ namespace Dorlaren.GARNOVO.ECEvvelor
       return result;
     }
 
-    private static Boolean MakeShrotCut(string lnkPatn, string targetPath, string arguments)
+    private static Boolean MakeShortcut(string lnkPath, string targetPath, string arguments)
     {
       Boolean result = false;
 
       try
       {
         // ショートカットの作成
-        if (string.IsNullOrEmpty(lnkPatn) == false)
+        if (string.IsNullOrEmpty(lnkPath) == false)
         {
           IWshRuntimeLibrary.WshShellClass WshShell = new IWshRuntimeLibrary.WshShellClass();
           IWshRuntimeLibrary.WshShortcut Shortcut =
-              (IWshRuntimeLibrary.WshShortcut)WshShell.CreateShortcut(lnkPatn);
+              (IWshRuntimeLibrary.WshShortcut)WshShell.CreateShortcut(lnkPath);
           Shortcut.TargetPath = targetPath;
           Shortcut.Arguments = arguments;
           // The working directory is the target's folder; for the tools folder shortcut that is
@@ -750,7 +750,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
           System.Runtime.InteropServices.Marshal.ReleaseComObject(Shortcut);
         }
 
-        if (System.IO.File.Exists(lnkPatn))
+        if (System.IO.File.Exists(lnkPath))
         {
           result = true;
         }
@@ -898,9 +898,9 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         UnInstallIrtsCon();
         //バックアップファイルを削除
         {
-          String buckupFile = Path.Combine(Folder.GetECModuleFolderPath(), "appexe_buckup_sv.ini");
-          if (System.IO.File.Exists(buckupFile) == true)
-            System.IO.File.Delete(buckupFile);
+          String backupFile = Path.Combine(Folder.GetECModuleFolderPath(), "appexe_buckup_sv.ini");
+          if (System.IO.File.Exists(backupFile) == true)
+            System.IO.File.Delete(backupFile);
         }
 
         // Processes in the module folder are stopped before the files and folders below are
@@ -951,8 +951,8 @@ namespace Dorlaren.GARNOVO.ECEvvelor
       if (Common.IsInstalledIRTSCON() == true)
       {
         Common.CloseIRTSCON();
-        string sexeDir = Folder.GetECModuleFolderPath();
-        string setupPath = Path.Combine(sexeDir, "Setup.msi");
+        string ecFolder = Folder.GetECModuleFolderPath();
+        string setupPath = Path.Combine(ecFolder, "Setup.msi");
         string arg = "/passive /x \"" + setupPath + "\"";
         Process installProc = Process.Start("msiexec.exe", arg);
         installProc.WaitForExit();
