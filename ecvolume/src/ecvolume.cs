@@ -30,7 +30,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             try
             {
                 exedir = Dorlaren.GARNOVO.GARNOVO.Func.Common.GetExecutableDir();
-                Environment.CurrentDirectory = Path.Combine(exedir, "core");
+                Environment.CurrentDirectory = Path.Combine(exedir, CORE_DLL);
                 if (buffer == null)
                 {
                     ret = _TVnetGetAttribute(key, param, null, 0);
@@ -362,7 +362,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         void SetVolumeMute()
         {
             bool err = true;
-            int beforeVolume = (int)VOLUME_MIN;
+            int beforeVolume = VOLUME_MIN;
             bool isMute = false;
 
             // 接続されている音声デバイスの一覧を取得
@@ -393,7 +393,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         void SetVolumeUpDown(EnumVolumeMode mode)
         {
             bool err = true;
-            int beforeVolume = (int)VOLUME_MIN;
+            int beforeVolume = VOLUME_MIN;
             bool isMute = false;
 
             // 接続されている音声デバイスの一覧を取得
@@ -466,8 +466,8 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             Color c = COLOR_ON;
             if (err == true)
             {
-                this.labelVolume.Text = (0).ToString();
-                this.progressBarVolume.Value = (int)0;
+                this.labelVolume.Text = VOLUME_MIN.ToString();
+                this.progressBarVolume.Value = VOLUME_MIN;
                 c = COLOR_MUTE;
             }
             else
@@ -575,7 +575,7 @@ namespace Dorlaren.GARNOVO.ECEvvelor
             if (hWnd != IntPtr.Zero)
             {
                 // 処理中のものはメッセージを発行して終了
-                win32api.PostMessage(hWnd, ECVolumeForm.WM_MYMESSAGE, (IntPtr)(int)volume, (IntPtr)0);
+                win32api.PostMessage(hWnd, ECVolumeForm.WM_MYMESSAGE, (IntPtr)(int)volume, IntPtr.Zero);
                 return;
             }
 
@@ -623,13 +623,13 @@ namespace Dorlaren.GARNOVO.ECEvvelor
         {
             bool ret = true;
 
-            string[] agmentArray = System.Environment.GetCommandLineArgs();
+            string[] argumentArray = System.Environment.GetCommandLineArgs();
 
-            int arrayCnt = agmentArray.Length;
+            int arrayCnt = argumentArray.Length;
             if (arrayCnt > 1)
             {
-                string segment = agmentArray[1].ToLower();
-                switch (segment)
+                string argument = argumentArray[1].ToLower();
+                switch (argument)
                 {
                     case "-?":
                         {
