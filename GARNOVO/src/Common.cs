@@ -166,9 +166,7 @@ namespace Dorlaren.GARNOVO
                     // GetEntryAssembly is the process's startup assembly, not this library. It can
                     // be null when there is no managed entry point, such as when hosted from
                     // unmanaged code.
-                    string str = System.Reflection.Assembly.GetEntryAssembly().Location;
-
-                    return str;
+                    return System.Reflection.Assembly.GetEntryAssembly().Location;
                 }
 
                 /// <summary>
@@ -176,9 +174,7 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static string GetExecutableDir()
                 {
-                    string str = System.IO.Path.GetDirectoryName(GetExecutablePath());
-
-                    return str;
+                    return System.IO.Path.GetDirectoryName(GetExecutablePath());
                 }
                 #endregion
 
@@ -241,8 +237,7 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static bool SetIniStringData(string sec, string key, string value, string iniPath)
                 {
-                    bool flag = ((win32api.WritePrivateProfileString(sec, key, value, iniPath) != 0) ? true : false);
-                    return flag;
+                    return win32api.WritePrivateProfileString(sec, key, value, iniPath) != 0;
                 }
 
                 /// <summary>
@@ -251,14 +246,12 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static uint GetIniIntData(string sec, string key, string iniPath)
                 {
-                    uint data = win32api.GetPrivateProfileInt(sec, key, 0, iniPath);
-                    return data;
+                    return win32api.GetPrivateProfileInt(sec, key, 0, iniPath);
                 }
 
                 public static uint GetIniIntData(string sec, string key, int def, string iniPath)
                 {
-                    uint data = win32api.GetPrivateProfileInt(sec, key, def, iniPath);
-                    return data;
+                    return win32api.GetPrivateProfileInt(sec, key, def, iniPath);
                 }
 
                 /// <summary>
@@ -282,8 +275,7 @@ namespace Dorlaren.GARNOVO
 
                 public static bool SetIniIntData(string sec, string key, int value, string iniPath)
                 {
-                    bool flag = ((win32api.WritePrivateProfileString(sec, key, value.ToString(), iniPath) != 0) ? true : false);
-                    return flag;
+                    return win32api.WritePrivateProfileString(sec, key, value.ToString(), iniPath) != 0;
                 }
 
                 /// <summary>
@@ -326,8 +318,7 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static bool SetIniFloatData(string sec, string key, float value, string iniPath)
                 {
-                    bool flag = ((win32api.WritePrivateProfileString(sec, key, value.ToString(), iniPath) != 0) ? true : false);
-                    return flag;
+                    return win32api.WritePrivateProfileString(sec, key, value.ToString(), iniPath) != 0;
                 }
 
                 /// <summary>

@@ -25,9 +25,7 @@ namespace Dorlaren.GARNOVO
                     fs.pTo = dst + '\0' + '\0';
                     fs.fFlags = (win32api.FOFlags.FOF_NOCONFIRMMKDIR | win32api.FOFlags.FOF_NOCONFIRMATION);
 
-                    int ret = win32api.SHFileOperation(ref fs);
-
-                    return ret;
+                    return win32api.SHFileOperation(ref fs);
                 }
 
                 public static int ShellMove(string src, string dst, IntPtr hwnd)
@@ -39,9 +37,7 @@ namespace Dorlaren.GARNOVO
                     fs.pTo = dst + '\0' + '\0';
                     fs.fFlags = (win32api.FOFlags.FOF_NOCONFIRMMKDIR | win32api.FOFlags.FOF_NOCONFIRMATION);
 
-                    int ret = win32api.SHFileOperation(ref fs);
-
-                    return ret;
+                    return win32api.SHFileOperation(ref fs);
                 }
 
                 public static int ShellDelete(string src, IntPtr hwnd)
@@ -55,9 +51,7 @@ namespace Dorlaren.GARNOVO
                     // deleting them permanently.
                     fs.fFlags = (win32api.FOFlags.FOF_ALLOWUNDO | win32api.FOFlags.FOF_NOCONFIRMATION);
 
-                    int ret = win32api.SHFileOperation(ref fs);
-
-                    return ret;
+                    return win32api.SHFileOperation(ref fs);
                 }
 
                 /// <summary>

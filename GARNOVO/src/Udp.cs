@@ -240,8 +240,7 @@ namespace Dorlaren.GARNOVO
                 public int SendData(byte[] data, IPAddress ip, int port)
                 {
                     // 送信
-                    int ret = _udp.Send(data, data.Length, new IPEndPoint(ip, port));
-                    return ret;
+                    return _udp.Send(data, data.Length, new IPEndPoint(ip, port));
                 }
 
 
@@ -251,14 +250,12 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static string ConvertByteToString(byte[] data)
                 {
-                    string msg = Encoding.UTF8.GetString(data);
-                    return msg;
+                    return Encoding.UTF8.GetString(data);
                 }
 
                 public static byte[] ConvertStringToByte(string data)
                 {
-                    byte[] bary = Encoding.UTF8.GetBytes(data);
-                    return bary;
+                    return Encoding.UTF8.GetBytes(data);
                 }
 
                 /// <summary>
@@ -266,13 +263,11 @@ namespace Dorlaren.GARNOVO
                 /// </summary>
                 public static string ConverStreamToString(MemoryStream ms)
                 {
-                    string data = Encoding.UTF8.GetString(ms.ToArray());
-                    return data;
+                    return Encoding.UTF8.GetString(ms.ToArray());
                 }
                 public static MemoryStream ConverStringToStream(string data)
                 {
-                    MemoryStream ms = new MemoryStream(ConvertStringToByte(data));
-                    return ms;
+                    return new MemoryStream(ConvertStringToByte(data));
                 }
                 #endregion
 
